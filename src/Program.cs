@@ -11,23 +11,24 @@ class Program
     public string from;
     public string to;
   }
+  static readonly string Separator = Path.DirectorySeparatorChar.ToString();
   /// <summary>
-  /// Each path is relative and starts with ".\", so ".\" is parked as "^" while every other dot
-  /// becomes "_", then restored. A '^' in a name never reaches this, since IsValid turns it into
-  /// '_'.
+  /// Each path is relative and starts with "." and the Separator (".\" on Windows, "./" elsewhere),
+  /// so that pair is parked as "^" while every other dot becomes "_", then restored. A '^' in a
+  /// name never reaches this, since IsValid turns it into '_'.
   /// </summary>
   static Pattern[] Patterns = {
     new Pattern() { from="_-", to="-" },
     new Pattern() { from="-_", to="-" },
-    new Pattern() { from=".\\", to="^" },
+    new Pattern() { from="." + Separator, to="^" },
     new Pattern() { from=".", to="_" },
-    new Pattern() { from="^", to=".\\" },
+    new Pattern() { from="^", to="." + Separator },
     new Pattern() { from="__", to="_" },
     new Pattern() { from="--", to="-" },
-    new Pattern() { from="-\\", to="\\" },
-    new Pattern() { from="\\-", to="\\" },
-    new Pattern() { from="_\\", to="\\" },
-    new Pattern() { from="\\_", to="\\" },
+    new Pattern() { from="-" + Separator, to=Separator },
+    new Pattern() { from=Separator + "-", to=Separator },
+    new Pattern() { from="_" + Separator, to=Separator },
+    new Pattern() { from=Separator + "_", to=Separator },
   };
 
   static int Usage()
@@ -76,7 +77,7 @@ class Program
     if (ch >= 'a' && ch <= 'z') return true;
     if (ch >= 'A' && ch <= 'Z') return true;
     if (ch >= '0' && ch <= '9') return true;
-    if (".-_\\:".Contains(ch)) return true;
+    if ((".-_:" + Separator).Contains(ch)) return true;
     return false;
   }
 
@@ -97,8 +98,8 @@ class Program
   }
 
   /// <summary>
-  /// The whole relative path is sanitized, which is why IsValid keeps '\' and ':'. Only extensions
-  /// of one to four characters after the dot are kept.
+  /// The whole relative path is sanitized, which is why IsValid keeps the Separator and ':'. Only
+  /// extensions of one to four characters after the dot are kept.
   /// </summary>
   static string Sanitize(string name, bool dir)
   {
@@ -135,7 +136,7 @@ class Program
     var newname = name;
     int count = 1;
     while (File.Exists(name) || Directory.Exists(name))
-      name = string.Format("{0}\\{1}-{2}{3}", Path.GetDirectoryName(newname), Path.GetFileNameWithoutExtension(newname), count++, Path.GetExtension(newname));
+      name = string.Format("{0}{1}{2}-{3}{4}", Path.GetDirectoryName(newname), Separator, Path.GetFileNameWithoutExtension(newname), count++, Path.GetExtension(newname));
     return name;
   }
 
