@@ -77,7 +77,7 @@ class Program
     if (ch >= 'a' && ch <= 'z') return true;
     if (ch >= 'A' && ch <= 'Z') return true;
     if (ch >= '0' && ch <= '9') return true;
-    if ((".-_:" + Separator).Contains(ch)) return true;
+    if (".-_:".Contains(ch) || ch == Path.DirectorySeparatorChar) return true;
     return false;
   }
 
