@@ -12,6 +12,7 @@ class Program
     public string to;
   }
   static readonly string Separator = Path.DirectorySeparatorChar.ToString();
+  static bool moveFailed;
   /// <summary>
   /// Each path is relative and starts with "." and the Separator (".\" on Windows, "./" elsewhere),
   /// so that pair is parked as "^" while every other dot becomes "_", then restored. A '^' in a
@@ -52,14 +53,20 @@ class Program
       {
         try
         {
+          moveFailed = false;
           Directory.SetCurrentDirectory(dir);
           VisitDirectory(".");
-          Environment.CurrentDirectory = cwd;
+          if (moveFailed)
+            exitcode++;
         }
         catch (Exception x)
         {
           Console.Error.WriteLine(x.Message);
           exitcode++;
+        }
+        finally
+        {
+          Environment.CurrentDirectory = cwd;
         }
       }
       return exitcode;
@@ -98,12 +105,14 @@ class Program
   }
 
   /// <summary>
-  /// The whole relative path is sanitized, which is why IsValid keeps the Separator and ':'. Only
-  /// extensions of one to four characters after the dot are kept.
+  /// The whole relative path is sanitized, which is why IsValid keeps the Separator and ':'. An
+  /// extension with a character that IsValid refuses is sanitized with the name; only extensions
+  /// of one to four characters after the dot are kept.
   /// </summary>
   static string Sanitize(string name, bool dir)
   {
     string ext = dir ? "" : Path.GetExtension(name);
+    if (!ext.All(IsValid)) ext = "";
     if (ext.Length > 0 && ext.Length <= 5) // .data etc.
       name = name.Remove(name.Length - ext.Length);
     else
@@ -130,12 +139,14 @@ class Program
   /// <summary>
   /// Adds a counter before the extension until the name is free, e.g. ".\a\b.txt" -&gt;
   /// ".\a\b-1.txt", then "b-2.txt".
+  /// Where the platform ignores case, the entry <paramref name="from"/> itself does not take the
+  /// name, so "b.TXT" becomes "b.txt".
   /// </summary>
-  static string UniqueName(string name)
+  static string UniqueName(string name, string from)
   {
     var newname = name;
     int count = 1;
-    while (File.Exists(name) || Directory.Exists(name))
+    while ((File.Exists(name) || Directory.Exists(name)) && !(string.Equals(name, from, StringComparison.OrdinalIgnoreCase) && Directory.GetFileSystemEntries(Path.GetDirectoryName(name), Path.GetFileName(name)).Contains(from)))
       name = string.Format("{0}{1}{2}-{3}{4}", Path.GetDirectoryName(newname), Separator, Path.GetFileNameWithoutExtension(newname), count++, Path.GetExtension(newname));
     return name;
   }
@@ -151,6 +162,7 @@ class Program
     catch (Exception x)
     {
       Console.Error.WriteLine("Failed: \"{0}\" -> \"{1}\" : {2}", from, to, x.Message);
+      moveFailed = true;
     }
   }
 
@@ -160,13 +172,13 @@ class Program
     {
       string newname = Sanitize(subdir, true);
       if (newname != subdir)
-        Move(subdir, UniqueName(newname));
+        Move(subdir, UniqueName(newname, subdir));
     }
     foreach (string file in Directory.GetFiles(dir))
     {
       string newname = Sanitize(file, false);
       if (newname != file)
-        Move(file, UniqueName(newname));
+        Move(file, UniqueName(newname, file));
     }
     // Lists the subfolders again so that recursion follows their new names.
     foreach (string subdir in Directory.GetDirectories(dir))

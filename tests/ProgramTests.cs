@@ -3,12 +3,19 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
 using Xunit;
 
 // Main changes the process's current directory, so every test stays in this one class.
 public class ProgramTests : IDisposable
 {
   readonly string root = Directory.CreateTempSubdirectory().FullName;
+
+  [DllImport("libc", SetLastError = true)]
+  static extern int mkdir(byte[] path, uint mode);
+  [DllImport("libc", SetLastError = true)]
+  static extern int rmdir(byte[] path);
 
   public void Dispose()
   {
@@ -75,8 +82,9 @@ public class ProgramTests : IDisposable
   [Fact]
   public void CountsTakenNamesKeepsShortExtensionsAndReducesDotsAndRuns()
   {
-    Make("a_b.txt", "a b.txt", "notes.backup", "__init__.py", "v1.2 (old)/ -dash- .md");
-    var expected = new List<string> { "a_b-1.txt", "a_b.txt", "init.py", "notes_backup", "v1_2_old", "v1_2_old/dash-.md" };
+    // Where case is ignored, as on Windows, "Case.PDF" must not take its own new name.
+    Make("a_b.txt", "a b.txt", "notes.backup", "__init__.py", "v1.2 (old)/ -dash- .md", "Case.PDF");
+    var expected = new List<string> { "a_b-1.txt", "a_b.txt", "init.py", "notes_backup", "v1_2_old", "v1_2_old/dash-.md", "Case.pdf" };
     // Where '\' is no separator it is a weird character like any other.
     if (Path.DirectorySeparatorChar == '/')
     {
@@ -102,5 +110,20 @@ public class ProgramTests : IDisposable
     Assert.Equal(1, code);
     Assert.Contains("missing", error);
     Assert.Equal(new[] { "a_b.txt" }, Tree());
+
+    // A Latin-1 folder name can't be listed under its decoded name, so "first" fails partway; the
+    // relative "second" must still be found from the starting folder.
+    if (OperatingSystem.IsLinux())
+    {
+      Make("second/a b.txt", "first/ok.txt");
+      byte[] latin1 = Encoding.Latin1.GetBytes(Path.Combine(root, "first", "caf\u00e9\0"));
+      Assert.Equal(0, mkdir(latin1, 0x1ff));
+      Environment.CurrentDirectory = root;
+      (code, _, _) = Run(Path.Combine(root, "first"), "second");
+      Assert.Equal(0, rmdir(latin1));
+
+      Assert.Equal(1, code);
+      Assert.Contains("second/a_b.txt", Tree());
+    }
   }
 }
