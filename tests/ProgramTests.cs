@@ -12,9 +12,9 @@ public class ProgramTests : IDisposable
 {
   readonly string root = Directory.CreateTempSubdirectory().FullName;
 
-  [DllImport("libc", SetLastError = true)]
+  [DllImport("libc")]
   static extern int mkdir(byte[] path, uint mode);
-  [DllImport("libc", SetLastError = true)]
+  [DllImport("libc")]
   static extern int rmdir(byte[] path);
 
   public void Dispose()
